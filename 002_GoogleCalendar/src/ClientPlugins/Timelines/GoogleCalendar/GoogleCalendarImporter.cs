@@ -1,0 +1,88 @@
+using Finkit.ManicTime.Common;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Groups;
+using Finkit.ManicTime.Shared;
+using Finkit.ManicTime.Shared.DayStartShifting;
+using Finkit.ManicTime.Shared.Reporting.ActivityReport;
+using Finkit.ManicTime.Shared.Time;
+using ManicTime.GoogleCalendar;
+
+namespace ClientPlugins.Timelines.GoogleCalendar;
+
+/// <summary>
+/// Turns the events of the chosen calendars into timeline activities, one group per calendar, each
+/// activity clipped to the requested range.
+/// </summary>
+public class GoogleCalendarImporter
+{
+    private readonly Finkit.ManicTime.Shared.AppSettings.GlobalAppSettings globalAppSettings;
+
+    private readonly GoogleCalendarService googleCalendarService;
+
+    public GoogleCalendarImporter(GoogleCalendarService googleCalendarService,
+        Finkit.ManicTime.Shared.AppSettings.GlobalAppSettings globalAppSettings)
+    {
+        this.googleCalendarService = googleCalendarService;
+        this.globalAppSettings = globalAppSettings;
+    }
+
+    public Activity[] GetEvents(string timelineKey, Func<Group?> createGroup, Func<Activity> createActivity,
+        string[] calendarIds, DateTime from, DateTime to)
+    {
+        // Blocks on the async fetch with .Result, so a failing request surfaces here as an
+        // AggregateException rather than an empty result.
+        var calendarEventGroups = googleCalendarService.GetCalendarEvents(timelineKey, from, to, calendarIds).Result;
+        DayStartShift dayStartShift;
+        return calendarEventGroups
+            .SelectMany(a =>
+            {
+                Group group = createGroup()!;
+                // The day start shift is read again for each calendar group, so every group uses
+                // the setting current when its events are filtered.
+                dayStartShift = globalAppSettings.GetSnapshot().GetDayStartShift();
+                group.SourceId = a.Id;
+                group.DisplayName = a.Title;
+                group.Color = a.Color;
+                group.DisplayKey = group.DisplayName;
+                // All-day events always pass; a timed event passes if it starts after the shifted
+                // range start or ends before the shifted range end.
+                return a.CalendarEvents
+                    .Where(a =>
+                        a.IsAllDay ||
+                        (DateTimeHelper.FromUnshiftedDateTime(a.StartTime.DateTime) >
+                         from.AsStartDate((TimeSpan)dayStartShift) ||
+                         DateTimeHelper.FromUnshiftedDateTime(a.EndTime.DateTime) <
+                         to.AsStartDate((TimeSpan)dayStartShift)))
+                    .Select(a =>
+                    {
+                        var activity = createActivity();
+                        // Prefixing with the calendar id keeps activity ids distinct when two
+                        // calendars hold events with the same id.
+                        activity.SourceId = group.SourceId + "-" + a.Id;
+                        activity.DisplayName = $"{a.Summary}{(!string.IsNullOrEmpty(a.Location) ? $" [{a.Location}]" : "")}";
+                        if (a.IsAllDay)
+                        {
+                            // All-day events span the whole requested range rather than their own
+                            // dates.
+                            activity.StartTime = from;
+                            activity.EndTime = to;
+                            activity.IsActive = true;
+                        }
+                        else
+                        {
+                            // Clips to the range: an event from 08:00 to 12:00 with a range from
+                            // 09:00 to 11:00 becomes 09:00 to 11:00.
+                            activity.StartTime = from > a.StartTime.DateTime ? from : a.StartTime.DateTime;
+                            activity.EndTime = to < a.EndTime.DateTime ? to : a.EndTime.DateTime;
+                        }
+                        
+                        activity.Group = group;
+                        var description = a.Description;
+                        activity.TooltipDescription = activity.DisplayName.GetPluginTooltipDescription(description);
+                        activity.DetailsDescription = activity.DisplayName.GetPluginDetailsDescription(description);
+                        return activity;
+                    });
+            })
+            .ToArray();
+    }
+}

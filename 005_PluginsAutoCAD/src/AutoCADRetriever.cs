@@ -21,6 +21,21 @@ namespace Plugins.AutoCAD
             return string.Equals(application.ProcessName, "acad", StringComparison.OrdinalIgnoreCase);
         }
 
+        protected override DocumentInfo GetDocumentInfo(ApplicationInfo application)
+        {
+            try
+            {
+                var documentInfo = GetObject();
+                dictionary[application.WindowTitle] = documentInfo;
+                return documentInfo;
+            }
+            catch (COMException exception) when ((uint)exception.ErrorCode == RpcServerCallRetryLater)
+            {
+                // AutoCAD is busy; the document last seen under this title is reported instead.
+                return dictionary.GetValueOrDefault(application.WindowTitle);
+            }
+        }
+
         private DocumentInfo? GetObject()
         {
             DocumentInfo? result = null;

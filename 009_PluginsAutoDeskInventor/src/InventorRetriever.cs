@@ -33,6 +33,21 @@ namespace Plugins.AutoDeskInventor
 			return string.Equals( application.ProcessName, "Inventor", StringComparison.OrdinalIgnoreCase );
 		}
 
+		protected override DocumentInfo GetDocumentInfo(ApplicationInfo application)
+		{
+			try
+			{
+				DocumentInfo info = GetInventorFileName();
+				_cache[application.WindowTitle] = info;
+				return info;
+			}
+			catch (COMException e) when ((uint)e.ErrorCode == RpcServerCallRetryLater)
+			{
+				// Inventor is busy; the document last seen under this title is reported instead.
+				return _cache.GetValueOrDefault(application.WindowTitle);
+			}
+		}
+
 		private DocumentInfo GetInventorFileName()
 		{
 			dynamic rcw = null;

@@ -23,6 +23,21 @@ namespace Plugins.MsProject
             return string.Equals(application.ProcessName, "WINPROJ", StringComparison.InvariantCultureIgnoreCase);
         }
 
+        protected override DocumentInfo GetDocumentInfo(ApplicationInfo application)
+        {
+            try
+            {
+                var documentInfo = GetMsProject();
+                _cache[application.WindowTitle] = documentInfo;
+                return documentInfo;
+            }
+            catch (COMException exception) when ((uint)exception.ErrorCode == ServerCallRetryLaterError)
+            {
+                // Project is busy; the document last seen under this title is reported instead.
+                return _cache.GetValueOrDefault(application.WindowTitle);
+            }
+        }
+
         private DocumentInfo GetMsProject()
         {
             object projectApp = null;

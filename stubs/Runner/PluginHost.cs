@@ -1,0 +1,141 @@
+// The host program's start-up, as it joins the parts: creates each part's configurator, builds the
+// part's service provider over the host's own services, then creates the part's [Plugin] classes.
+using System.Reflection;
+using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.Plugins;
+using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
+using ManicTime;
+using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+
+namespace Runner;
+
+public sealed class PluginHost
+{
+    private readonly List<(string Part, IServiceProvider Services)> _parts = new();
+
+    public PluginHost(string dataDir, IDictionary<string, string> settings)
+    {
+        DataDir = dataDir;
+        Settings = new GlobalAppSettings(dataDir, settings);
+        HostServices.AddSingleton(Settings);
+        HostServices.AddSingleton(LoggerFactory.Create(builder => builder
+            .AddConsole(options => options.LogToStandardErrorThreshold = LogLevel.Trace)
+            .SetMinimumLevel(LogLevel.Debug)));
+    }
+
+    public string DataDir { get; }
+
+    public GlobalAppSettings Settings { get; }
+
+    /// <summary>The host's own services, which every part's provider also serves.</summary>
+    public IServiceCollection HostServices { get; } = new ServiceCollection();
+
+    /// <summary>The [Plugin] objects created at start-up.</summary>
+    public List<object> Plugins { get; } = new();
+
+    /// <summary>Loads one part; a part whose start-up throws is reported and left out.</summary>
+    public bool Load(Assembly assembly, TextWriter errors)
+    {
+        var name = assembly.GetName().Name!;
+        try
+        {
+            var types = GetTypes(assembly);
+            var context = new PluginContext(Path.GetDirectoryName(assembly.Location)!, Path.Combine(DataDir, name), new PluginSpec(name));
+            var services = new ServiceCollection();
+            foreach (var descriptor in HostServices)
+            {
+                ((ICollection<ServiceDescriptor>)services).Add(descriptor);
+            }
+
+            services.AddSingleton(context);
+            foreach (var type in types.Where(t => typeof(IServiceConfigurator).IsAssignableFrom(t) && !t.IsAbstract))
+            {
+                var configurator = type.GetConstructor([typeof(PluginContext)]) is { } constructor
+                    ? constructor.Invoke([context])
+                    : Activator.CreateInstance(type);
+                ((IServiceConfigurator)configurator!).ConfigureServices(services);
+            }
+
+            var provider = services.BuildServiceProvider();
+            _parts.Add((name, provider));
+            foreach (var type in types.Where(t => t.GetCustomAttribute<PluginAttribute>() != null))
+            {
+                Plugins.Add(Create(provider, type));
+            }
+
+            return true;
+        }
+        catch (Exception exception)
+        {
+            errors.WriteLine($"Part {name} did not start: {(exception as TargetInvocationException)?.InnerException?.Message ?? exception.Message}");
+            return false;
+        }
+    }
+
+    /// <summary>Every part's retrievers, in their call order.</summary>
+    public IEnumerable<IDocumentRetreiver> Retrievers => _parts
+        .SelectMany(part => part.Services.GetServices<IDocumentRetreiver>())
+        .OrderBy(retriever => retriever.GetType().GetCustomAttribute<DocumentRetreiverAttribute>()?.CallOrder ?? 0);
+
+    /// <summary>The first document with a group; a retriever that throws is logged and passed over.</summary>
+    public DocumentInfo? GetDocument(ApplicationInfo application, TextWriter errors)
+    {
+        foreach (var retriever in Retrievers)
+        {
+            try
+            {
+                var document = retriever.GetDocument(application);
+                if (!string.IsNullOrEmpty(document?.DocumentGroupName))
+                {
+                    return document;
+                }
+            }
+            catch (Exception exception)
+            {
+                errors.WriteLine($"{retriever.GetType().Name}: {exception.GetType().Name}: {exception.Message}");
+            }
+        }
+
+        return null;
+    }
+
+    public T GetService<T>(string part) where T : notnull =>
+        _parts.First(p => p.Part == part).Services.GetRequiredService<T>();
+
+    private static Type[] GetTypes(Assembly assembly)
+    {
+        try
+        {
+            return assembly.GetTypes();
+        }
+        catch (ReflectionTypeLoadException exception)
+        {
+            // Views that need the desktop UI framework do not load here; the other types do.
+            return exception.Types.Where(t => t != null).ToArray()!;
+        }
+    }
+
+    /// <summary>Creates a class from the services, handing a Func&lt;T&gt; for a parameter of that form.</summary>
+    private static object Create(IServiceProvider provider, Type type)
+    {
+        var constructor = type.GetConstructors().OrderByDescending(c => c.GetParameters().Length).First();
+        var arguments = constructor.GetParameters().Select(parameter =>
+        {
+            var parameterType = parameter.ParameterType;
+            if (parameterType.IsGenericType && parameterType.GetGenericTypeDefinition() == typeof(Func<>))
+            {
+                var resolve = typeof(PluginHost).GetMethod(nameof(Resolver), BindingFlags.NonPublic | BindingFlags.Static)!
+                    .MakeGenericMethod(parameterType.GetGenericArguments()[0]);
+                return resolve.Invoke(null, [provider]);
+            }
+
+            return provider.GetRequiredService(parameterType);
+        }).ToArray();
+        return constructor.Invoke(arguments);
+    }
+
+    private static Func<T> Resolver<T>(IServiceProvider provider) where T : notnull =>
+        () => ActivatorUtilities.GetServiceOrCreateInstance<T>(provider);
+}

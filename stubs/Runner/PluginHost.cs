@@ -69,7 +69,7 @@ public sealed class PluginHost
         }
         catch (Exception exception)
         {
-            errors.WriteLine($"Part {name} did not start: {(exception as TargetInvocationException)?.InnerException?.Message ?? exception.Message}");
+            errors.WriteLine($"Part {name} did not start: {Describe(exception)}");
             return false;
         }
     }
@@ -94,7 +94,7 @@ public sealed class PluginHost
             }
             catch (Exception exception)
             {
-                errors.WriteLine($"{retriever.GetType().Name}: {exception.GetType().Name}: {exception.Message}");
+                errors.WriteLine($"{retriever.GetType().Name}: {Describe(exception)}");
             }
         }
 
@@ -103,6 +103,11 @@ public sealed class PluginHost
 
     public T GetService<T>(string part) where T : notnull =>
         _parts.First(p => p.Part == part).Services.GetRequiredService<T>();
+
+    /// <summary>The exception and the ones inside it, outermost first.</summary>
+    public static string Describe(Exception exception) => exception.InnerException == null
+        ? $"{exception.GetType().Name}: {exception.Message}"
+        : $"{exception.GetType().Name}: {exception.Message} <- {Describe(exception.InnerException)}";
 
     private static Type[] GetTypes(Assembly assembly)
     {

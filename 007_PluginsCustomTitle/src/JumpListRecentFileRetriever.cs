@@ -3,6 +3,7 @@ using System.Text;
 using JumpList;
 using JumpList.Automatic;
 using Finkit.ManicTime.Shared;
+using Finkit.ManicTime.Shared.Logging;
 using Finkit.ManicTime.Shared.TimeProviders;
 
 namespace Plugins.CustomTitle;
@@ -29,6 +30,38 @@ public class JumpListRecentFileRetriever
     }
 
 
+
+    /// <summary>
+    /// The full path of the newest jump-list entry whose file is the named document, looked up
+    /// first in the jump list that served this process before. IsResolved is false when the jump
+    /// lists could not be read at all.
+    /// </summary>
+    public (string? File, bool IsResolved) GetRecentFilePathDocument(string documentName, int processId)
+    {
+        lock (_readLockObject)
+        {
+            try
+            {
+                var cachedAutomaticDestination = TryGetCachedAutomaticDestination(processId);
+                var mostRecent = cachedAutomaticDestination is null
+                    ? GetForAppId(documentName)
+                    : GetForAppIdUsingRetainedItems(cachedAutomaticDestination, documentName);
+                // An entry older than the maximum age was not made by the window now in focus.
+                if (mostRecent.Title is null || mostRecent.Timestamp < DateTimeOffset.Now - _maxAgeOfRecentCacheEntry)
+                {
+                    return (null, true);
+                }
+
+                _recentFileCache.Set(processId, mostRecent.Title);
+                return (mostRecent.Document, true);
+            }
+            catch (Exception exception)
+            {
+                ApplicationLog.WriteError(exception);
+                return (null, false);
+            }
+        }
+    }
 
     private (string? Title, string? Document, DateTimeOffset? Timestamp) GetForAppId(string appId)
     {
@@ -247,5 +280,3 @@ public class JumpListRecentFileRetriever
         }
     }
 }
-
-public record AutomaticDestinationWithTimestamp(AutomaticDestination AutomaticDestination, DateTime Timestamp) { }

@@ -1,4 +1,3 @@
-using ManicTime.Api.AddIns;
 using ManicTime.Api;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
 using System;

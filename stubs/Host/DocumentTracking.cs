@@ -77,11 +77,11 @@ namespace ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking
             _ => DateTime.UtcNow - _createdUtc < MaxAge
         };
 
-        /// <summary>Same process and, unless kept per process, the same window title.</summary>
+        /// <summary>The same process and window title.</summary>
         public bool IsMatch(ApplicationInfo applicationInfo) =>
             applicationInfo.ProcessId == _applicationInfo.ProcessId
             && string.Equals(applicationInfo.ProcessName, _applicationInfo.ProcessName, StringComparison.OrdinalIgnoreCase)
-            && (_cacheOption == DocumentCacheOption.PerProcess || applicationInfo.WindowTitle == _applicationInfo.WindowTitle);
+            && applicationInfo.WindowTitle == _applicationInfo.WindowTitle;
     }
 }
 

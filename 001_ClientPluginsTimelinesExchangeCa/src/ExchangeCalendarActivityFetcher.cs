@@ -1,15 +1,16 @@
-using App.Resources.Strings;
 using ClientPlugins.Timelines.ExchangeCalendar.Wizard;
 using Finkit.ManicTime.Client.Plugins;
-using Finkit.ManicTime.Common.Servers.Repositories;
 using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Groups;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.DayStartShifting;
 using Finkit.ManicTime.Shared.ManicTimeGrammar;
+using Finkit.ManicTime.Shared.Time;
 using ManicTime.Api;
 using ManicTime.Office365Calendar;
+using System;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -39,11 +40,17 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 		public IEnumerable<Activity> Enumerate(Timeline timeline, int startDate, int endDate, string query, DefaultNodeBehavior defaultNodeBehavior)
 		{
 			var wrapper = timeline.GetControllerAs<ExchangeCalendarTimeline>();
+			var dayStartShift = (TimeSpan)_globalAppSettings.GetSnapshot().GetDayStartShift();
+			if (wrapper.AccessToken != null)
+			{
+				_office365Credentials.SetGlobalCredentialsFromTimelineOptions(wrapper);
+			}
 
 			// The whole range is fetched and sorted before the first item is yielded, because
 			// ordering needs every activity. Nothing is fetched until the caller starts
 			// enumerating.
-			var activities = wrapper.GetActivities(_office365CalenderService, startDate, endDate)
+			var activities = ExchangeCalendarImporter.GetEvents(wrapper, () => _timelineEntityFactory.Create<Group>(timeline), () => _timelineEntityFactory.Create<Activity>(timeline),
+				startDate.AsStartDateTime(dayStartShift), endDate.AsEndDateTime(dayStartShift), _office365CalenderService, _iIpe.Decrypt, dayStartShift)
 			.OrderByDescending(a => a.EndTime);
 
 			foreach (var activity in activities)

@@ -1,13 +1,13 @@
 using ClientPlugins.Timelines.ExchangeCalendar.Wizard;
 using Finkit.ManicTime.Client.Plugins;
 using Finkit.ManicTime.Client.Views.DayView;
-using Finkit.ManicTime.Common.Servers.Repositories;
 using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Folders;
 using Finkit.ManicTime.Plugins.Groups;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.DayStartShifting;
 using Finkit.ManicTime.Shared.Helpers;
 using ManicTime.Api;
 using ManicTime.Office365Calendar;
@@ -35,8 +35,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 		}
 
 		/// <summary>
-		/// Returns at once and loads on a background thread. The callback runs on that worker
-		/// thread, not the caller's thread.
+		/// Returns at once and loads on a background thread. The callback runs once, on that worker
+		/// thread, not the caller's thread, with the error when a timeline could not be loaded.
 		/// </summary>
 		public void BeginLoad(Dictionary<Timeline, object> timelinesWithTimestamps, DateTime fromLocalTime, DateTime toLocalTime, Action<Dictionary<Timeline, DayViewLoadResult>, Exception> onLoadComplete)
 		{
@@ -46,19 +46,31 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 				// Every requested timeline gets a key up front, so the callback sees all of them
 				// even before their results are filled in.
 				var result = timelines.ToDictionary(a => a, a => (DayViewLoadResult)null);
-				foreach (var timeline in timelines)
+				try
 				{
-					var wrapper = timeline.GetControllerAs<ExchangeCalendarTimeline>();
+					var dayStartShift = (TimeSpan)_globalAppSettings.GetSnapshot().GetDayStartShift();
+					foreach (var timeline in timelines)
+					{
+						var wrapper = timeline.GetControllerAs<ExchangeCalendarTimeline>();
+						if (wrapper.AccessToken != null)
+						{
+							_office365Credentials.SetGlobalCredentialsFromTimelineOptions(wrapper);
+						}
 
-					// The same service and date range are used for each timeline. Only the group
-					// and activity factories differ, so each timeline gets entities bound to
-					// itself.
-					var immutableActivitiesArray = _office365CalenderService.GetActivities(fromLocalTime, toLocalTime, () => _timelineEntityFactory.Create<Group>(timeline), () => _timelineEntityFactory.Create<Activity>(timeline));
-					var dayViewLoadResult = new DayViewLoadResult(immutableActivitiesArray, new Folder[0], null);
-					result[timeline] = dayViewLoadResult;
+						// The same service and date range are used for each timeline. Only the group
+						// and activity factories differ, so each timeline gets entities bound to
+						// itself.
+						var immutableActivitiesArray = ExchangeCalendarImporter.GetEvents(wrapper, () => _timelineEntityFactory.Create<Group>(timeline), () => _timelineEntityFactory.Create<Activity>(timeline), fromLocalTime, toLocalTime, _office365CalenderService, _iIpe.Decrypt, dayStartShift);
+						var dayViewLoadResult = new DayViewLoadResult(immutableActivitiesArray, new Folder[0], null);
+						result[timeline] = dayViewLoadResult;
+					}
 				}
-				// The error argument is always null here. An exception thrown inside the loop ends
-				// the work item before this call, so the callback is never invoked.
+				catch (Exception e)
+				{
+					// A failing timeline ends the load; the results so far are reported with the error.
+					onLoadComplete(result, e);
+					return;
+				}
 				onLoadComplete(result, null);
 			});
 		}

@@ -81,6 +81,9 @@ public static class ExchangeCalendarImporter
     for (int index = 0; index < items.Length; ++index)
     {
       CalendarItemType itemType = items[index];
+      // The widened request also brings timed items that lie wholly outside the range.
+      if (!itemType.IsAllDayEvent && (itemType.Start.ToClockLocalTime() >= to || itemType.End.ToClockLocalTime() <= from))
+        continue;
       // All-day items are kept only when they start exactly at the shifted start of the requested
       // day; timed items are always kept.
       if (!itemType.IsAllDayEvent || !(from.GetShiftedTime(dayStartShift) != itemType.Start.ToClockLocalTime()))

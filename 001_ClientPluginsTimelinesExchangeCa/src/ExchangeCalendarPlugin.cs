@@ -3,7 +3,6 @@ using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.Plugins;
 using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
-using Finkit.ManicTime.Client.ActivityTimelines;
 using Finkit.ManicTime.Client.Plugins;
 using Finkit.ManicTime.Client.Views;
 using Finkit.ManicTime.Client.Views.DayView;
@@ -33,8 +32,8 @@ public class ExchangeCalendarPlugin
     // translated name.
     timelineTypeRegistry.RegisterTimelineFactory<ExchangeCalendarTimeline>("ManicTime/ExchangeCalendar", (Func<ExchangeCalendarTimeline>) (() => new ExchangeCalendarTimeline(timelineType, "ManicTime/ExchangeCalendar", "Default", (Func<Timeline, string>) (a => a.TimelineType.GetDefaultDisplayName()))));
     timelineTypeRegistry.RegisterTimelineEntityFactory<SingleGroupActivity>("ManicTime/ExchangeCalendar", (Func<SingleGroupActivity>) (() => new SingleGroupActivity()));
-    // ConstantTables.GetInt(7) is passed into SourceType exactly as given.
-    sourceTypeRegistry.RegisterSourceType(new SourceType("ManicTime/ExchangeCalendar", (Func<string>) (() => translator.GetTranslation("ManicTime.Plugin.ExchangeCalendar.SourceTypeInfo.FullName")), ConstantTables.GetInt(7)).WithHelpTopic(WebTopics.HelpAddExchangeTimeline).WithIcon32Path("ClientPlugins/Timelines.ExchangeCalendar;component/Resources/Exchange32.png").WithGetDescription((Func<string>) (() => translator.GetTranslation("ManicTime.Plugin.ExchangeCalendar.SourceTypeInfo.Description"))));
+    // ConstantTable.GetInt(7) is passed into SourceType exactly as given.
+    sourceTypeRegistry.RegisterSourceType(new SourceType("ManicTime/ExchangeCalendar", (Func<string>) (() => translator.GetTranslation("ManicTime.Plugin.ExchangeCalendar.SourceTypeInfo.FullName")), ConstantTable.GetInt(7)).WithHelpTopic(WebTopics.HelpAddExchangeTimeline).WithIcon32Path("ClientPlugins/Timelines.ExchangeCalendar;component/Resources/Exchange32.png").WithGetDescription((Func<string>) (() => translator.GetTranslation("ManicTime.Plugin.ExchangeCalendar.SourceTypeInfo.Description"))));
     // The fetcher, wizard and day-view loader are all keyed by the same type id as the timeline,
     // so any change to that id must be made in every registration at once.
     sourceTypeRegistry.RegisterActivityFetcher("ManicTime/ExchangeCalendar", (IActivityFetcher) exchangeCalendarActivityFetcher);

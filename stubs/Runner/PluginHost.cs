@@ -1,10 +1,16 @@
 // The host program's start-up, as it joins the parts: creates each part's configurator, builds the
 // part's service provider over the host's own services, then creates the part's [Plugin] classes.
 using System.Reflection;
+using Finkit.ManicTime.Client.Timelines.Messaging;
+using Finkit.ManicTime.Client.Views.DayView;
+using Finkit.ManicTime.Common;
+using Finkit.ManicTime.Plugins;
+using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.Plugins;
 using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 using ManicTime;
+using ManicTime.Api;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
@@ -20,6 +26,14 @@ public sealed class PluginHost
         DataDir = dataDir;
         Settings = new GlobalAppSettings(dataDir, settings);
         HostServices.AddSingleton(Settings);
+        HostServices.AddSingleton(Timelines);
+        HostServices.AddSingleton<ITimelineTypeRegistry>(Timelines);
+        HostServices.AddSingleton<ISourceTypeRegistry>(Timelines);
+        HostServices.AddSingleton<ITimelineFactory>(Timelines);
+        HostServices.AddSingleton<ITimelineEntityFactory>(Timelines);
+        HostServices.AddSingleton<ITranslator>(new Translator());
+        HostServices.AddSingleton<IPE>(new PE());
+        HostServices.AddSingleton(new TimelinesMessageClient());
         HostServices.AddSingleton(LoggerFactory.Create(builder => builder
             .AddConsole(options => options.LogToStandardErrorThreshold = LogLevel.Trace)
             .SetMinimumLevel(LogLevel.Debug)));
@@ -28,6 +42,9 @@ public sealed class PluginHost
     public string DataDir { get; }
 
     public GlobalAppSettings Settings { get; }
+
+    /// <summary>The host's timeline registries, which every part registers with.</summary>
+    public TimelineRegistry Timelines { get; } = new();
 
     /// <summary>The host's own services, which every part's provider also serves.</summary>
     public IServiceCollection HostServices { get; } = new ServiceCollection();
@@ -99,6 +116,31 @@ public sealed class PluginHost
         }
 
         return null;
+    }
+
+    /// <summary>
+    /// Loads one period of a timeline through the loader, as the day view does: each result the
+    /// loader reports, or its error.
+    /// </summary>
+    public static List<(DayViewLoadResult? Result, Exception? Error)> LoadDay(IDayViewLoader loader, Timeline timeline, DateTime from, DateTime to)
+    {
+        var reports = new List<(DayViewLoadResult?, Exception?)>();
+        using var done = new SemaphoreSlim(0);
+        loader.BeginLoad(new Dictionary<Timeline, object> { [timeline] = timeline.Timestamp }, from, to, (results, error) =>
+        {
+            lock (reports)
+            {
+                reports.Add((results.GetValueOrDefault(timeline), error));
+            }
+
+            done.Release();
+        });
+        if (!done.Wait(TimeSpan.FromSeconds(60)))
+        {
+            throw new TimeoutException("The loader reported nothing.");
+        }
+
+        return reports;
     }
 
     public T GetService<T>(string part) where T : notnull =>

@@ -1,6 +1,8 @@
 // The host program's part, as one console program: loads the built parts, runs the host's
 // start-up, then runs one command. See README.md for the commands.
+using System.Globalization;
 using System.Reflection;
+using System.Text.Json;
 using System.Text.RegularExpressions;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
 using Runner;
@@ -57,6 +59,43 @@ switch (command)
         Console.WriteLine(document == null
             ? "No document."
             : $"Document: group '{document.DocumentGroupName}', name '{document.DocumentName}', type '{document.DocumentType}'");
+        return 0;
+    case "dayview":
+        var timeline = host.Timelines.Create(Option("type")!, Option("type")!);
+        foreach (var (key, json) in Pairs("set"))
+        {
+            var value = JsonSerializer.Deserialize<JsonElement>(json);
+            if (timeline.GetType().GetProperty(key) is { CanWrite: true } property)
+            {
+                property.SetValue(timeline, value.Deserialize(property.PropertyType));
+            }
+            else
+            {
+                timeline.Properties[key] = value.ValueKind == JsonValueKind.String ? value.GetString()! : value;
+            }
+        }
+
+        var shift = host.Settings.GetSnapshot().Get<TimeSpan?>("dayStartShift") ?? TimeSpan.Zero;
+        var from = DateTime.Parse(Option("date")!, CultureInfo.InvariantCulture).Date + shift;
+        if (!host.Timelines.DayViewLoaders.TryGetValue(timeline.TypeName, out var loader))
+        {
+            Console.WriteLine($"No day-view loader is registered under '{timeline.TypeName}'.");
+            return 1;
+        }
+
+        foreach (var (result, error) in PluginHost.LoadDay(loader, timeline, from, from.AddDays(1)))
+        {
+            if (error != null)
+            {
+                Console.WriteLine($"Error: {PluginHost.Describe(error)}");
+            }
+
+            foreach (var activity in result?.Activities ?? [])
+            {
+                Console.WriteLine($"{activity.StartTime:yyyy-MM-dd HH:mm} - {activity.EndTime:yyyy-MM-dd HH:mm}  {activity.DisplayName.Replace("\n", " | ")}  [{activity.Group?.DisplayName} #{activity.Group?.Color:X6}]");
+            }
+        }
+
         return 0;
     default:
         Console.Error.WriteLine($"Unknown command '{command}'.");

@@ -48,13 +48,13 @@ public class ExchangeCalendarService {
         var findItemRequest = new FindItemType {
             Traversal = ItemQueryTraversalType.Shallow,
             ItemShape = new ItemResponseShapeType {
-                BaseShape = DefaultShapeNamesType.IdOnly
+                BaseShape = DefaultShapeNamesType.AllProperties
             },
             ParentFolderIds = new[] { new DistinguishedFolderIdType { Id = DistinguishedFolderIdNameType.calendar } },
             Item = view,
         };
-        // IdOnly keeps the response small: each item carries just its identifiers, not subject or
-        // times.
+        // All properties are asked for, since each item's subject, location, categories and times
+        // are read.
         var response = client.FindItem(new FindItemRequest(null, null, null, null, DateTimePrecisionType.Seconds, null, findItemRequest));
         // Only the first response message is read, since the request names a single folder.
         var rmt = response.FindItemResponse1.ResponseMessages.Items[0];

@@ -160,7 +160,7 @@ public class AddExchangeCalendarSourceTimelineViewModel : WizardModel<TimelineEd
 
         Name = Translation.Current["add_timeline"];
         Title = Translation.Current["add_timeline"];
-        UpdateInterval = "90.0";
+        UpdateInterval = "90";
 
         HelpTopic = WebTopics.HelpAddExchangeTimeline;
 
@@ -284,8 +284,8 @@ public class AddExchangeCalendarSourceTimelineViewModel : WizardModel<TimelineEd
             if (State.EditedTimeline == null)
             {
                 //CreateMode
-                timeline = (ExchangeCalendarTimeline) timelineFactory.Create("Office365Calendar", "Office365Calendar");
-                timeline.SourceTypeName = "Office365Calendar";
+                timeline = (ExchangeCalendarTimeline) timelineFactory.Create(ExchangeCalendarLoaderPluginConstants.TimelineTypeName, "Office365Calendar");
+                timeline.SourceTypeName = ExchangeCalendarLoaderPluginConstants.SourceTypeName;
             }
             else
             {
@@ -390,7 +390,7 @@ public class AddExchangeCalendarSourceTimelineViewModel : WizardModel<TimelineEd
         {
             // Empty or non-integer input is reset to the default before validation.
             if (string.IsNullOrEmpty(UpdateInterval) || !int.TryParse(UpdateInterval, out _))
-                UpdateInterval = "90.0";
+                UpdateInterval = "90";
 
             if (ValidateSave())
                 return true;

@@ -1,4 +1,3 @@
-using Finkit.ManicTime.Plugins.Content;
 
 namespace ClientPlugins.Timelines.OutlookCalendar
 {

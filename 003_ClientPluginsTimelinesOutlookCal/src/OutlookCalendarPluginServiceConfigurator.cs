@@ -1,3 +1,4 @@
+using ClientPlugins.Timelines.OutlookCalendar.Wizard;
 using ManicTime;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -10,6 +11,8 @@ namespace ClientPlugins.Timelines.OutlookCalendar
             // Registered as singletons, so every timeline shares one loader and one fetcher.
             services.AddSingleton<OutlookCalendarDayViewLoader>();
             services.AddSingleton<OutlookCalendarActivityFetcher>();
+            // Transient so every opening of the add-timeline wizard gets a fresh view model.
+            services.AddTransient<AddOutlookCalendarSourceTimelineViewModel>();
         }
     }
 }

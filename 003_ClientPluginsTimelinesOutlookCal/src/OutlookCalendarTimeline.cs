@@ -1,17 +1,8 @@
-using Finkit.ManicTime.Client.Main.Pages;
-using Finkit.ManicTime.Client.Wpf.Navigation.Pages;
-using Finkit.ManicTime.Client.Wpf.Reflection;
-using Finkit.ManicTime.Client.Wpf.Reports;
 using Finkit.ManicTime.Common;
 using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
-using Finkit.ManicTime.Plugins.Content;
-using Finkit.ManicTime.Plugins.Data;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared;
-using Finkit.ManicTime.Shared.Client.Reports;
-using Finkit.ManicTime.Shared.Content.Activities;
-using Finkit.ManicTime.Shared.ObjectModel;
 using ManicTime;
 using Microsoft.Extensions.DependencyInjection;
 using System;

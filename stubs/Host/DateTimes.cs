@@ -26,8 +26,8 @@ namespace Finkit.ManicTime.Shared.DayStartShifting
 
     public static class DateTimeHelper
     {
-        /// <summary>The calendar date of a clock time.</summary>
-        public static DateTime FromUnshiftedDateTime(DateTime time) => time.Date;
+        /// <summary>A clock time as the host's time; with no shift given, it stays as it is.</summary>
+        public static DateTime FromUnshiftedDateTime(DateTime time) => time;
     }
 }
 

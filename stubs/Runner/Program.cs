@@ -44,6 +44,16 @@ foreach (var part in FindParts())
     }
 }
 
+foreach (var (kind, names) in new (string, IEnumerable<string>)[]
+{
+    ("timeline types", host.Timelines.TimelineTypes.Keys), ("source types", host.Timelines.SourceTypes.Keys),
+    ("day-view loaders", host.Timelines.DayViewLoaders.Keys), ("searches", host.Timelines.ActivityFetchers.Keys),
+    ("wizard pages", host.Timelines.AddTimelineViewModelFactories.Keys)
+})
+{
+    Console.WriteLine($"Registered {kind}: {string.Join(", ", names.Order())}");
+}
+
 switch (command)
 {
     case "document":

@@ -1,8 +1,5 @@
 using Finkit.ManicTime.Client.Main;
-using Finkit.ManicTime.Client.Main.Pages;
 using Finkit.ManicTime.Client.Main.Views;
-using Finkit.ManicTime.Shared.Content.Queries;
-using Finkit.ManicTime.Shared.Modularity.Services;
 using ManicTime;
 using ManicTime.Api;
 using System.Windows.Controls;

@@ -1,3 +1,6 @@
+using ClientPlugins.Timelines.GoogleCalendar.Wizard;
+using Finkit.ManicTime.Client.Views;
+using Finkit.ManicTime.Common;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.Plugins;
@@ -17,6 +20,29 @@ public class GoogleCalendarPlugin
     public const string TimelineTypeName = $"{SourceTypeName}";
 
     private const string TimelineNameKey = "ManicTime.Plugin.GoogleCalendar.Name";
+
+    /// <summary>
+    /// Registers the timeline type, its factory, the source type, the search, the add-timeline
+    /// wizard page and the day-view loader, all under the plugin's own type names.
+    /// </summary>
+    public GoogleCalendarPlugin(
+        ITranslator translator,
+        ITimelineTypeRegistry timelineTypeRegistry,
+        ISourceTypeRegistry sourceTypeRegistry,
+        Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager.PluginContext pluginContext,
+        GoogleCalendarDayViewLoader loader,
+        Func<AddGoogleCalendarTimelineViewModel> createAddGoogleCalendarTimelineViewModel,
+        GoogleCalendarActivityFetcher googleCalendarActivityFetcher)
+    {
+        var timelineType = new TimelineType(pluginContext.Spec, TimelineTypeName, () => translator.GetTranslation(TimelineNameKey)).WithAllowMultipleInstances(true);
+        timelineTypeRegistry.RegisterTimeline(timelineType);
+        timelineTypeRegistry.RegisterTimelineFactory(TimelineTypeName, () => new GoogleCalendarTimeline(timelineType, TimelineTypeName, "Default", a => a.TimelineType.GetDefaultDisplayName()));
+        timelineTypeRegistry.RegisterTimelineEntityFactory(TimelineTypeName, () => new SingleGroupActivity());
+        sourceTypeRegistry.RegisterSourceType(new SourceType(SourceTypeName, () => translator.GetTranslation(TimelineNameKey), 0).WithHelpTopic(WebTopics.HelpAddGoogleTimeline));
+        sourceTypeRegistry.RegisterActivityFetcher(SourceTypeName, googleCalendarActivityFetcher);
+        sourceTypeRegistry.RegisterAddTimelineViewModelFactory(SourceTypeName, createAddGoogleCalendarTimelineViewModel);
+        sourceTypeRegistry.RegisterDayViewLoader(SourceTypeName, loader);
+    }
 }
 
 public class GoogleCalendarPluginServiceConfigurator : ManicTime.IServiceConfigurator
@@ -40,5 +66,7 @@ public class GoogleCalendarPluginServiceConfigurator : ManicTime.IServiceConfigu
         services.AddSingleton<GoogleCalendarDayViewLoader>();
         services.AddSingleton<GoogleCalendarActivityFetcher>();
         services.AddSingleton<GoogleCalendarImporter>();
+        // Transient so every opening of the add-timeline wizard gets a fresh view model.
+        services.AddTransient<AddGoogleCalendarTimelineViewModel>();
     }
 }

@@ -7,14 +7,14 @@ public class GoogleCalendarTimeline : Timeline
 {
     public int GroupColor
     {
-        get => GetPropertyValueOrDefault<int>(StringLookup.GetString(19601));
-        set => this.Properties[StringLookup.GetString(19612)] = value;
+        get => GetPropertyValueOrDefault<int>(ResourceStrings.GetString(19601));
+        set => this.Properties[ResourceStrings.GetString(19612)] = value;
     }
 
     public string[] CalendarsToShow
     {
-        get => GetPropertyValueOrDefault<string[]>(StringLookup.GetString(19595));
-        set => this.Properties[StringLookup.GetString(19643)] = value;
+        get => GetPropertyValueOrDefault<string[]>(ResourceStrings.GetString(19595));
+        set => this.Properties[ResourceStrings.GetString(19643)] = value;
     }
 
     public GoogleCalendarTimeline(TimelineType timelineType, string typeName, string genericTypeName, Func<Timeline, string> getDefaultDisplayName)

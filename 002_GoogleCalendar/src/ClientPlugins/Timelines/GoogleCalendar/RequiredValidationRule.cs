@@ -11,7 +11,7 @@ public class RequiredValidationRule : ValidationRule
         value ??= string.Empty;
         if (value.ToString().Length <= 0)
         {
-            result = new ValidationResult(false, StringLookup.GetString(19627));
+            result = new ValidationResult(false, ResourceStrings.GetString(19627));
         }
 
         return result;

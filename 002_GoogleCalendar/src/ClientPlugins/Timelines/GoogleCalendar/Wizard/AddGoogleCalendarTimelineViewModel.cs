@@ -19,6 +19,7 @@ using System.Windows;
 using Finkit.ManicTime.Common.Localization;
 using Finkit.ManicTime.Shared.Helpers;
 using Google.Apis.Auth.OAuth2;
+using ManicTime.GoogleCalendar;
 
 public class AddGoogleCalendarTimelineViewModel : WizardModel<TimelineEditorWizardState>
 {
@@ -258,9 +259,9 @@ public class AddGoogleCalendarTimelineViewModel : WizardModel<TimelineEditorWiza
             }
 
             item = (GoogleCalendarTimeline)this.itemFactory.Create(
-                "GoogleCalendar",
+                GoogleCalendarPlugin.TimelineTypeName,
                 "ClientPlugin.TimelineEditor.GoogleCalendar");
-            item.SourceTypeName = "GoogleCalendar";
+            item.SourceTypeName = GoogleCalendarPlugin.SourceTypeName;
             item.SourceAddress = string.Empty;
             item.TimelineKey = this.uniqueId;
         }

@@ -34,7 +34,7 @@ public class CalendarTimelineTests
     }
 
     [Fact]
-    public void GoogleImporterGivesOneGroupPerCalendarClippedToTheDay()
+    public async Task GoogleImporterGivesOneGroupPerCalendarClippedToTheDay()
     {
         using var host = new Host(null, typeof(GoogleCalendarPlugin));
         host.Write("google/calendars.json", """
@@ -52,7 +52,7 @@ public class CalendarTimelineTests
         var day = new DateTime(2026, 12, 14);
         Activity[] Import(string key) => importer.GetEvents(key, () => new Group(), () => new Activity(), ["work", "family"], day, day.AddDays(1));
 
-        Assert.NotNull(service.GetCredentialsAsync("key-1", CancellationToken.None).Result);
+        Assert.NotNull(await service.GetCredentialsAsync("key-1", CancellationToken.None));
         var activities = Import("key-1");
 
         Assert.Equal(new (string, DateTimeOffset, DateTimeOffset, string, string, int)[]

@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Reflection;
 using System.Text.Json;
 using System.Text.RegularExpressions;
+using Finkit.ManicTime.Shared.DayStartShifting;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
 using Runner;
 
@@ -85,7 +86,7 @@ switch (command)
             }
         }
 
-        var shift = host.Settings.GetSnapshot().Get<TimeSpan?>("dayStartShift") ?? TimeSpan.Zero;
+        var shift = (TimeSpan)host.Settings.GetSnapshot().GetDayStartShift();
         var from = DateTime.Parse(Option("date")!, CultureInfo.InvariantCulture).Date + shift;
         if (!host.Timelines.DayViewLoaders.TryGetValue(timeline.TypeName, out var loader))
         {

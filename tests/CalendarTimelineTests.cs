@@ -41,7 +41,8 @@ public class CalendarTimelineTests
             { "Account": "me@example.com", "Calendars": [
               { "Id": "work", "Title": "Work", "Color": "#3366CC", "Events": [
                 { "Id": "1", "Summary": "Review", "Location": "Room 4", "Description": "Quarterly", "StartTime": "2026-12-14T09:00:00", "EndTime": "2026-12-14T10:00:00" },
-                { "Id": "2", "Summary": "Deploy", "StartTime": "2026-12-14T22:00:00", "EndTime": "2026-12-15T02:00:00" } ] },
+                { "Id": "2", "Summary": "Deploy", "StartTime": "2026-12-14T22:00:00", "EndTime": "2026-12-15T02:00:00" },
+                { "Id": "5", "Summary": "Offsite", "StartTime": "2026-12-13T20:00:00", "EndTime": "2026-12-15T08:00:00" } ] },
               { "Id": "family", "Title": "Family", "Color": "#DC2127", "Events": [
                 { "Id": "3", "Summary": "Birthday", "IsAllDay": true, "StartTime": "2026-12-14T00:00:00", "EndTime": "2026-12-15T00:00:00" } ] },
               { "Id": "other", "Title": "Other", "Color": "#000000", "Events": [
@@ -59,6 +60,7 @@ public class CalendarTimelineTests
         {
             ("work-1", day.AddHours(9), day.AddHours(10), "Review [Room 4]", "Work", 0x3366CC),
             ("work-2", day.AddHours(22), day.AddDays(1), "Deploy", "Work", 0x3366CC),
+            ("work-5", day, day.AddDays(1), "Offsite", "Work", 0x3366CC),
             ("family-3", day, day.AddDays(1), "Birthday", "Family", 0xDC2127)
         }, activities.Select(a => (a.SourceId, a.StartTime, a.EndTime, a.DisplayName, a.Group.DisplayName, a.Group.Color)));
         Assert.Contains("Quarterly", activities[0].TooltipDescription);

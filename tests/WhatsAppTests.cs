@@ -53,5 +53,10 @@ public class WhatsAppTests
         var found = Document(host, "WhatsApp.Root", 12, tree);
 
         Assert.Equal(("Bob", "WhatsApp - Bob"), (found!.DocumentGroupName, found.DocumentName));
+
+        tree = Node("Window", children: Node("Custom", id: "Shell Root", children:
+            Node("List", id: "ListView_Chats", children: Node("Group", children: [Chat("Alice", false)]))));
+        Document(host, "WhatsApp.Root", 13, tree);
+        Assert.Null(Assert.Single(host.Plugins.Retrievers).GetDocument(new ApplicationInfo { ProcessName = "WhatsApp.Root", WindowHandle = 13 }));
     }
 }

@@ -57,9 +57,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 							_office365Credentials.SetGlobalCredentialsFromTimelineOptions(wrapper);
 						}
 
-						// The same service and date range are used for each timeline. Only the group
-						// and activity factories differ, so each timeline gets entities bound to
-						// itself.
+						// Each timeline is read with its own credentials and selected calendars, and
+						// gets entities bound to itself.
 						var immutableActivitiesArray = ExchangeCalendarImporter.GetEvents(wrapper, () => _timelineEntityFactory.Create<Group>(timeline), () => _timelineEntityFactory.Create<Activity>(timeline), fromLocalTime, toLocalTime, _office365CalenderService, _iIpe.Decrypt, dayStartShift);
 						var dayViewLoadResult = new DayViewLoadResult(immutableActivitiesArray, new Folder[0], null);
 						result[timeline] = dayViewLoadResult;

@@ -126,7 +126,7 @@ public class Office365CalendarService
                 await _authentication.AuthenticateAsync(cancellationToken)
                                      .ConfigureAwait(false);
             else
-                await _authentication.RefreshTokenSilentlyAsync(shouldAuthenticate: true, cancellationToken)
+                await _authentication.RefreshTokenSilentlyAsync(shouldAuthenticate: false, cancellationToken)
                                      .ConfigureAwait(false);
 
             // Credentials are written to the timeline only after a refresh; when no timeline is

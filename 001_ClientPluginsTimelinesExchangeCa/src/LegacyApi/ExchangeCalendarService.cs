@@ -41,7 +41,15 @@ public class ExchangeCalendarService {
             MaxEntriesReturnedSpecified = true,
         };
         
-        return GetCalendarItems(exchangeClient, calendarView);
+        try {
+            var items = GetCalendarItems(exchangeClient, calendarView);
+            exchangeClient.Close();
+            return items;
+        } catch {
+            // A failed call leaves the channel unusable, so it is aborted instead of closed.
+            exchangeClient.Abort();
+            throw;
+        }
     }
     
     private static IEnumerable<CalendarItemType> GetCalendarItems(ExchangeServicePortTypeClient client, CalendarViewType view) {

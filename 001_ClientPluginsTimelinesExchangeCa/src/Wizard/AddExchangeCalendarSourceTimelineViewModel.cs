@@ -255,15 +255,14 @@ public class AddExchangeCalendarSourceTimelineViewModel : WizardModel<TimelineEd
     {
         var editedTimeline = (ExchangeCalendarTimeline) State.EditedTimeline;
         CalendarList = await calendarService.GetCalendarViewModelItems();
-        // Only previously saved calendars still returned by the service can be checked. Ids that
-        // are no longer listed are dropped on save, because SelectedCalendars is rebuilt from this
-        // list.
+        // When editing, only previously saved calendars still returned by the service are
+        // checked. Ids that are no longer listed are dropped on save, because SelectedCalendars is
+        // rebuilt from this list.
         if (editedTimeline != null && editedTimeline.SelectedCalendars != null)
         {
             CalendarList.Each(d =>
             {
-                if (editedTimeline.SelectedCalendars.Contains(d.Id))
-                    d.IsChecked = true;
+                d.IsChecked = editedTimeline.SelectedCalendars.Contains(d.Id);
             });
         }
         CalendarListVisible = true;

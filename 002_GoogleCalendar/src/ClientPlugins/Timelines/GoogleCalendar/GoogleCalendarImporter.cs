@@ -44,15 +44,15 @@ public class GoogleCalendarImporter
                 group.DisplayName = a.Title;
                 group.Color = a.Color;
                 group.DisplayKey = group.DisplayName;
-                // All-day events always pass; a timed event passes if it starts after the shifted
-                // range start or ends before the shifted range end.
+                // All-day events always pass; a timed event passes if it starts before the shifted
+                // range end and ends after the shifted range start.
                 return a.CalendarEvents
                     .Where(a =>
                         a.IsAllDay ||
-                        (DateTimeHelper.FromUnshiftedDateTime(a.StartTime.DateTime) >
-                         from.AsStartDate((TimeSpan)dayStartShift) ||
-                         DateTimeHelper.FromUnshiftedDateTime(a.EndTime.DateTime) <
-                         to.AsStartDate((TimeSpan)dayStartShift)))
+                        (DateTimeHelper.FromUnshiftedDateTime(a.StartTime.DateTime) <
+                         to.AsStartDate((TimeSpan)dayStartShift) &&
+                         DateTimeHelper.FromUnshiftedDateTime(a.EndTime.DateTime) >
+                         from.AsStartDate((TimeSpan)dayStartShift)))
                     .Select(a =>
                     {
                         var activity = createActivity();

@@ -276,7 +276,8 @@ public class AddGoogleCalendarTimelineViewModel : WizardModel<TimelineEditorWiza
         // Every save resets the refresh period to ten minutes, including edits.
         item.UpdateInterval = TimeSpan.FromMinutes(10);
 
-        var checkedCalendarsList = this.CalendarList
+        // The list is null when fetching it failed; nothing is then checked.
+        var checkedCalendarsList = (this.CalendarList ?? [])
             .Where(l => l.IsChecked);
 
         var calendars = checkedCalendarsList.ToArray();

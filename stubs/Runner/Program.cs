@@ -3,7 +3,6 @@
 using System.Globalization;
 using System.Reflection;
 using System.Text.Json;
-using System.Text.RegularExpressions;
 using Finkit.ManicTime.Shared.DayStartShifting;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
 using Runner;
@@ -122,7 +121,7 @@ static IEnumerable<string> FindParts()
         root = root.Parent;
     }
 
-    foreach (var folder in root!.GetDirectories().Where(d => Regex.IsMatch(d.Name, @"^\d{3}_")).OrderBy(d => d.Name))
+    foreach (var folder in root!.GetDirectories().Where(d => Directory.Exists(Path.Combine(d.FullName, "src"))).OrderBy(d => d.Name))
     {
         var project = folder.GetFiles("*.csproj").FirstOrDefault();
         var binaries = new DirectoryInfo(Path.Combine(folder.FullName, "bin"));

@@ -36,13 +36,12 @@ public static class ExchangeCalendarImporter
     // password alone falls through to the online path.
     if (timeline.Properties.TryGetValue("ManicTime/ExchangeCalendar/SecuredPassword", out var securedPassword))
     {
-      object obj;
-      if (timeline.Properties.TryGetValue("ManicTime/ExchangeCalendar/Username", out obj))
+      if (timeline.Properties.TryGetValue("ManicTime/ExchangeCalendar/Username", out var username))
       {
         // The window is widened by one day on each side so meetings overlapping the range edges
         // are fetched; the later steps trim or filter them back to the range.
-        IEnumerable<CalendarItemType> calendarItems = ExchangeCalendarService.GetCalendarItems((string) obj, decryptPassword((string) securedPassword), from.AddDays(-1.0), to.AddDays(1.0));
-        return ExchangeCalendarImporter.GetActivitiesOld(getNewActivity, getNewGroup, ((IEnumerable<CalendarItemType>) calendarItems).ToArray<CalendarItemType>(), from, to, dayStartShift);
+        IEnumerable<CalendarItemType> calendarItems = ExchangeCalendarService.GetCalendarItems((string) username, decryptPassword((string) securedPassword), from.AddDays(-1.0), to.AddDays(1.0));
+        return GetActivitiesOld(getNewActivity, getNewGroup, calendarItems.ToArray(), from, to, dayStartShift);
       }
     }
     // With neither legacy credentials nor an access token there is no source to read, so the
@@ -55,7 +54,7 @@ public static class ExchangeCalendarImporter
       office365TimeZone = office365CalenderService.GetTimezoneSetting(timeline).Result;
       // An empty or null selection means every calendar is read, and all meetings then share one
       // grey default group.
-      return ExchangeCalendarImporter.GetActivities(getNewActivity, getNewGroup, calendarsWithItems, from, to, dayStartShift, office365TimeZone, timeline.SelectedCalendars.IsNullOrEmpty<string>());
+      return GetActivities(getNewActivity, getNewGroup, calendarsWithItems, from, to, dayStartShift, office365TimeZone, timeline.SelectedCalendars.IsNullOrEmpty());
     }
     throw new Exception("GetEvents - Invalid office365CalenderService");
   }
@@ -76,7 +75,7 @@ public static class ExchangeCalendarImporter
     activityGroup.SourceId = "default_calendar";
     activityGroup.DisplayName = "default_calendar";
     activityGroup.DisplayKey = activityGroup.DisplayName;
-    activityGroup.Color = ColorHelper.RgbValuesToColor((byte) 127, (byte) 127, (byte) 127);
+    activityGroup.Color = ColorHelper.RgbValuesToColor(127, 127, 127);
     List<Activity> activities = new List<Activity>();
     for (int index = 0; index < items.Length; ++index)
     {
@@ -86,7 +85,7 @@ public static class ExchangeCalendarImporter
         continue;
       // All-day items are kept only when they start exactly at the shifted start of the requested
       // day; timed items are always kept.
-      if (!itemType.IsAllDayEvent || !(from.GetShiftedTime(dayStartShift) != itemType.Start.ToClockLocalTime()))
+      if (!itemType.IsAllDayEvent || from.GetShiftedTime(dayStartShift) == itemType.Start.ToClockLocalTime())
       {
         Activity activity = getNewActivity();
         activity.SourceId = itemType.ItemId.Id;
@@ -97,16 +96,16 @@ public static class ExchangeCalendarImporter
         if (itemType.IsAllDayEvent)
         {
           // All-day items fill the whole range and are marked inactive.
-          activity.StartTime = (DateTimeOffset) from;
-          activity.EndTime = (DateTimeOffset) to;
+          activity.StartTime = from;
+          activity.EndTime = to;
           activity.IsActive = false;
         }
         else
         {
           // Timed items are clipped to the range, so a meeting from 08:00 to 10:00 with from at
           // 09:00 starts at 09:00.
-          activity.StartTime = (DateTimeOffset) (from > itemType.Start.ToClockLocalTime() ? from : itemType.Start.ToClockLocalTime());
-          activity.EndTime = (DateTimeOffset) (to < itemType.End.ToClockLocalTime() ? to : itemType.End.ToClockLocalTime());
+          activity.StartTime = from > itemType.Start.ToClockLocalTime() ? from : itemType.Start.ToClockLocalTime();
+          activity.EndTime = to < itemType.End.ToClockLocalTime() ? to : itemType.End.ToClockLocalTime();
         }
         activity.Group = activityGroup;
         activity.TooltipDescription = activity.DisplayName.GetPluginTooltipDescription(activityDetailString);
@@ -145,7 +144,7 @@ public static class ExchangeCalendarImporter
         CalendarItem calendarItem = calendarsWithItem.Items[index2];
         // Applies the same all-day start rule as the legacy path, here comparing against the
         // item's own start value.
-        if (!calendarItem.IsAllDay || !(from.GetShiftedTime(dayStartShift) != calendarItem.Start.DateTime))
+        if (!calendarItem.IsAllDay || from.GetShiftedTime(dayStartShift) == calendarItem.Start.DateTime)
         {
           Office365CalendarItemStartEnd times = CalendarItemService.GetTimes(calendarItem, timeZoneInfo, from.GetShiftedTime(dayStartShift), to.GetShiftedTime(dayStartShift));
           // A null result from GetTimes drops a timed item; all-day items never use those times.
@@ -155,13 +154,13 @@ public static class ExchangeCalendarImporter
             activity.SourceId = calendarItem.Id;
             // Unlike the legacy format, location and categories go on separate lines, such as
             // "Sync\n@Room 2\n\n[A]".
-            activity.DisplayName = calendarItem.Subject + ((string.IsNullOrEmpty(calendarItem.Location?.DisplayName) ? 0 : 1) != 0 ? "\n@" + calendarItem.Location.DisplayName + "\n" : "") + ((calendarItem.Categories != null && calendarItem.Categories.Count > 0 ? 1 : 0) != 0 ? "\n[" + string.Join(", ", (IEnumerable<object>) calendarItem.Categories) + "]" : "");
+            activity.DisplayName = calendarItem.Subject + (!string.IsNullOrEmpty(calendarItem.Location?.DisplayName) ? "\n@" + calendarItem.Location.DisplayName + "\n" : "") + (calendarItem.Categories != null && calendarItem.Categories.Count > 0 ? "\n[" + string.Join(", ", calendarItem.Categories) + "]" : "");
             string activityDetailString = calendarItem.Subject;
             activity.Group = group;
             if (calendarItem.IsAllDay)
             {
-              activity.StartTime = (DateTimeOffset) from;
-              activity.EndTime = (DateTimeOffset) to;
+              activity.StartTime = from;
+              activity.EndTime = to;
               activity.IsActive = false;
             }
             else
@@ -184,7 +183,7 @@ public static class ExchangeCalendarImporter
     activityGroup.SourceId = "default_calendar";
     activityGroup.DisplayName = "default_calendar";
     activityGroup.DisplayKey = activityGroup.DisplayName;
-    activityGroup.Color = ColorHelper.RgbValuesToColor((byte) 127, (byte) 127, (byte) 127);
+    activityGroup.Color = ColorHelper.RgbValuesToColor(127, 127, 127);
     return activityGroup;
   }
 
@@ -196,7 +195,7 @@ public static class ExchangeCalendarImporter
     activityGroup.DisplayName = calendarName;
     activityGroup.DisplayKey = activityGroup.DisplayName;
     // A calendar with no colour falls back to the same grey as the default group.
-    activityGroup.Color = calendarColor != null ? ColorHelper.ToRgb(calendarColor) : ColorHelper.RgbValuesToColor((byte) 127, (byte) 127, (byte) 127);
+    activityGroup.Color = calendarColor != null ? ColorHelper.ToRgb(calendarColor) : ColorHelper.RgbValuesToColor(127, 127, 127);
     // The calendar name is used as the source id, so two calendars with the same name share an id.
     activityGroup.SourceId = calendarName;
     return activityGroup;

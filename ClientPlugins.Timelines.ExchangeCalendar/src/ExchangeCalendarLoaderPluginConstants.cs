@@ -1,8 +1,7 @@
 namespace ClientPlugins.Timelines.ExchangeCalendar;
 
 /// <summary>
-/// Source and timeline types use the same id string; the plugin repeats the literal instead of
-/// using these constants.
+/// Source and timeline types use the same id string.
 /// </summary>
 public class ExchangeCalendarLoaderPluginConstants
 {

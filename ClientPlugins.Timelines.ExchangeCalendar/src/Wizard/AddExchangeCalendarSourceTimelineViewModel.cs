@@ -235,7 +235,7 @@ public class AddExchangeCalendarSourceTimelineViewModel : WizardModel<TimelineEd
                 Error = e;
                 // Re-enables the test button so the user can retry after a failure, including in
                 // edit mode where it was disabled.
-                Application.Current.Dispatcher.Invoke(() => OnSave());
+                Application.Current.Dispatcher.Invoke(() => EnableTestConnection());
                 CalendarListVisible = false;
                 IsAuthSuccess = false;
                 ConnectionStatusVisible = true;
@@ -375,7 +375,7 @@ public class AddExchangeCalendarSourceTimelineViewModel : WizardModel<TimelineEd
         }
     }
 
-    private bool OnSave()
+    private bool EnableTestConnection()
     {
         TestConnectionCommand.CanExecute = true;
         return true;

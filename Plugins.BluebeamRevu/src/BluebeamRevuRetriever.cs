@@ -58,12 +58,10 @@ public class BluebeamRevuRetriever : DocumentRetreiverBase
             return null;
         }
 
-        var groupTitlePattern = WindowTitleGroupRegex;
-        var documentName = GetDocumentName(groupTitlePattern, windowTitle);
+        var documentName = GetDocumentName(WindowTitleGroupRegex, windowTitle);
         if (documentName is null)
         {
-            var noGroupTitlePattern = WindowTitleNoGroupRegex;
-            documentName = GetDocumentName(noGroupTitlePattern, windowTitle);
+            documentName = GetDocumentName(WindowTitleNoGroupRegex, windowTitle);
         }
 
         return documentName;

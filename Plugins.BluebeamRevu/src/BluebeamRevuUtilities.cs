@@ -20,11 +20,11 @@ internal static class DocumentReader
         {
             _ = reader.ReadInt64();
             _ = reader.ReadBoolean();
-            return SkipOneItem(reader);
+            return ReadDocumentRecord(reader);
         }).ToArray();
     }
 
-    private static DocumentRecord SkipOneItem(BinaryReader reader)
+    private static DocumentRecord ReadDocumentRecord(BinaryReader reader)
     {
         var folder = reader.ReadString();
         var fileName = reader.ReadString();

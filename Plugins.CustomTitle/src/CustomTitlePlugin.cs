@@ -53,7 +53,7 @@ public class CustomTitlePlugin : IDisposable
                 return;
             }
 
-            if (File.ReadAllText(fileOld) == Resource.LocalizedText)
+            if (File.ReadAllText(fileOld) == Resource.Description)
             {
                 File.Delete(fileOld);
                 return;
@@ -61,7 +61,7 @@ public class CustomTitlePlugin : IDisposable
 
             if (File.Exists(fileNew))
             {
-                if (File.ReadAllText(fileNew) == Resource.LocalizedText)
+                if (File.ReadAllText(fileNew) == Resource.Description)
                 {
                     File.Delete(fileNew);
                     File.Move(fileOld, fileNew);
@@ -89,7 +89,7 @@ public class CustomTitlePlugin : IDisposable
             if (!File.Exists(fileNewPath))
             {
                 EnsureDirectoryForFile(fileNewPath);
-                File.WriteAllText(fileNewPath, Resource.LocalizedText);
+                File.WriteAllText(fileNewPath, Resource.Description);
                 ApplicationLog.WriteInfo("Wrote resource default {0}", fileNewPath);
             }
         }

@@ -105,7 +105,7 @@ namespace Plugins.CustomTitle
                             // With a replacement, a rule whose pattern does not match the title is
                             // skipped so the next rule can be tried. The result is the whole title
                             // with every match replaced, not only the matched part.
-                            if (!YieldApplyRegex(application.WindowTitle, rule.TitlePattern, rule.TitleReplacement, out documentGroupRuleKey)) continue;
+                            if (!TryApplyRegex(application.WindowTitle, rule.TitlePattern, rule.TitleReplacement, out documentGroupRuleKey)) continue;
                             documentGroupName = documentGroupRuleKey;
                         }
                         else
@@ -114,7 +114,7 @@ namespace Plugins.CustomTitle
                             // Without a replacement, the first capture group that is non-empty
                             // after trimming becomes the group name. A match with no capture
                             // groups leaves it empty, and the rule then returns nothing.
-                            if (documentGroupMatch.Success && documentGroupMatch.Groups.Count >= 1 + 1) { for(int i = 1; i < documentGroupMatch.Groups.Count; i += 1) { documentGroupName = documentGroupMatch.Groups[i].ToString().Trim(); if(!string.IsNullOrEmpty(documentGroupName)) break; } }
+                            if (documentGroupMatch.Success && documentGroupMatch.Groups.Count >= 2) { for(int i = 1; i < documentGroupMatch.Groups.Count; i++) { documentGroupName = documentGroupMatch.Groups[i].ToString().Trim(); if(!string.IsNullOrEmpty(documentGroupName)) break; } }
                         }
 
                         string documentName = "";
@@ -129,14 +129,14 @@ namespace Plugins.CustomTitle
                         {
                             if (rule.DocumentReplacement != null)
                             {
-                                if (!YieldApplyRegex(application.WindowTitle, rule.DocumentPattern, rule.DocumentReplacement, out documentNameRuleKey))
+                                if (!TryApplyRegex(application.WindowTitle, rule.DocumentPattern, rule.DocumentReplacement, out documentNameRuleKey))
                                     continue;
                                 documentName = documentNameRuleKey;
                             }
                             else
                             {
                                 var documentNameMatch = Regex.Match(application.WindowTitle, rule.DocumentPattern);
-                                if (documentNameMatch.Success && documentNameMatch.Groups.Count >= 1 + 1) { for (int i1 = 1; i1 < documentNameMatch.Groups.Count; i1 += 1) { documentName = documentNameMatch.Groups[i1].ToString().Trim(); if (!string.IsNullOrEmpty(documentName)) break; } }
+                                if (documentNameMatch.Success && documentNameMatch.Groups.Count >= 2) { for (int i = 1; i < documentNameMatch.Groups.Count; i++) { documentName = documentNameMatch.Groups[i].ToString().Trim(); if (!string.IsNullOrEmpty(documentName)) break; } }
                             }
                         }
 
@@ -196,17 +196,17 @@ namespace Plugins.CustomTitle
         /// Replaces every match through a callback so the number of matches can be counted. It
         /// returns false when nothing matched, and replacedString is then the unchanged text.
         /// </summary>
-        private bool YieldApplyRegex(string text, string regex, string regexReplacement, out string replacedString)
+        private bool TryApplyRegex(string text, string regex, string regexReplacement, out string replacedString)
         {
-            var replacacementCount = 0;
+            var replacementCount = 0;
 
             replacedString = Regex.Replace(text, regex, m =>
             {
-                replacacementCount += 1;
+                replacementCount += 1;
                 return m.Result(regexReplacement);
             });
 
-            return replacacementCount > 0;
+            return replacementCount > 0;
         }
 
         public void Dispose()

@@ -178,7 +178,7 @@ public class JumpListRecentFileRetriever
         // Recent\AutomaticDestinations folder are considered.
         var fileInfos = new DirectoryInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Microsoft\\Windows\\Recent\\AutomaticDestinations")).GetFiles("*.automaticDestinations-ms")
             .Select(x => RecentFileInfo.FromFile(x.FullName, x.LastWriteTime))
-            .Where(x => IsTooFarInThePast(x))
+            .Where(x => IsRecentAndNotIgnored(x))
             .ToArray();
         return fileInfos;
     }
@@ -239,7 +239,7 @@ public class JumpListRecentFileRetriever
         return automaticDestination.Timestamp < Clock.System.DateTimeToday().Subtract(_averageComputerRuntimeOfInterest);
     }
 
-    bool IsTooFarInThePast(RecentFileInfo fiwt)
+    bool IsRecentAndNotIgnored(RecentFileInfo fiwt)
     {
         return fiwt.LastWriteTime > Clock.System.DateTimeToday().Subtract(_averageComputerRuntimeOfInterest) && _appGuidsToIgnore.Contains(fiwt.AppId) == false;
     }
@@ -275,8 +275,7 @@ public class JumpListRecentFileRetriever
         public static RecentFileInfo FromFile(string fullName, DateTime lastWriteTime)
         {
             var guid = Path.GetFileNameWithoutExtension(fullName);
-            var r = new RecentFileInfo(fullName, guid, lastWriteTime);
-            return r;
+            return new RecentFileInfo(fullName, guid, lastWriteTime);
         }
     }
 }

@@ -50,7 +50,7 @@ namespace Plugins.CustomTitle {
         /// <summary>
         ///   Looks up a localized string similar to Plugin that populates window-title with data from Recent Files list..
         /// </summary>
-        internal static string LocalizedText {
+        internal static string Description {
             get {
                 return ResourceManager.GetString("Description", resourceCulture);
             }

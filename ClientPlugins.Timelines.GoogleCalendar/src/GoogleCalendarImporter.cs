@@ -34,33 +34,33 @@ public class GoogleCalendarImporter
         var calendarEventGroups = googleCalendarService.GetCalendarEvents(timelineKey, from, to, calendarIds).Result;
         DayStartShift dayStartShift;
         return calendarEventGroups
-            .SelectMany(a =>
+            .SelectMany(calendar =>
             {
                 Group group = createGroup()!;
                 // The day start shift is read again for each calendar group, so every group uses
                 // the setting current when its events are filtered.
                 dayStartShift = globalAppSettings.GetSnapshot().GetDayStartShift();
-                group.SourceId = a.Id;
-                group.DisplayName = a.Title;
-                group.Color = a.Color;
+                group.SourceId = calendar.Id;
+                group.DisplayName = calendar.Title;
+                group.Color = calendar.Color;
                 group.DisplayKey = group.DisplayName;
                 // All-day events always pass; a timed event passes if it starts before the shifted
                 // range end and ends after the shifted range start.
-                return a.CalendarEvents
-                    .Where(a =>
-                        a.IsAllDay ||
-                        (DateTimeHelper.FromUnshiftedDateTime(a.StartTime.DateTime) <
+                return calendar.CalendarEvents
+                    .Where(calendarEvent =>
+                        calendarEvent.IsAllDay ||
+                        (DateTimeHelper.FromUnshiftedDateTime(calendarEvent.StartTime.DateTime) <
                          to.AsStartDate((TimeSpan)dayStartShift) &&
-                         DateTimeHelper.FromUnshiftedDateTime(a.EndTime.DateTime) >
+                         DateTimeHelper.FromUnshiftedDateTime(calendarEvent.EndTime.DateTime) >
                          from.AsStartDate((TimeSpan)dayStartShift)))
-                    .Select(a =>
+                    .Select(calendarEvent =>
                     {
                         var activity = createActivity();
                         // Prefixing with the calendar id keeps activity ids distinct when two
                         // calendars hold events with the same id.
-                        activity.SourceId = group.SourceId + "-" + a.Id;
-                        activity.DisplayName = $"{a.Summary}{(!string.IsNullOrEmpty(a.Location) ? $" [{a.Location}]" : "")}";
-                        if (a.IsAllDay)
+                        activity.SourceId = group.SourceId + "-" + calendarEvent.Id;
+                        activity.DisplayName = $"{calendarEvent.Summary}{(!string.IsNullOrEmpty(calendarEvent.Location) ? $" [{calendarEvent.Location}]" : "")}";
+                        if (calendarEvent.IsAllDay)
                         {
                             // All-day events span the whole requested range rather than their own
                             // dates.
@@ -72,12 +72,12 @@ public class GoogleCalendarImporter
                         {
                             // Clips to the range: an event from 08:00 to 12:00 with a range from
                             // 09:00 to 11:00 becomes 09:00 to 11:00.
-                            activity.StartTime = from > a.StartTime.DateTime ? from : a.StartTime.DateTime;
-                            activity.EndTime = to < a.EndTime.DateTime ? to : a.EndTime.DateTime;
+                            activity.StartTime = from > calendarEvent.StartTime.DateTime ? from : calendarEvent.StartTime.DateTime;
+                            activity.EndTime = to < calendarEvent.EndTime.DateTime ? to : calendarEvent.EndTime.DateTime;
                         }
                         
                         activity.Group = group;
-                        var description = a.Description;
+                        var description = calendarEvent.Description;
                         activity.TooltipDescription = activity.DisplayName.GetPluginTooltipDescription(description);
                         activity.DetailsDescription = activity.DisplayName.GetPluginDetailsDescription(description);
                         return activity;

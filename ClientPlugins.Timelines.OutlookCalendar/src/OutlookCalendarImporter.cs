@@ -116,34 +116,34 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 
                     object restrictedItems = items.GetType().InvokeMember("Restrict", System.Reflection.BindingFlags.GetProperty | System.Reflection.BindingFlags.InvokeMethod, null, items, new object[] { filter });
 
-                    object restrict = InvokeCommand(restrictedItems, ResourceStrings.GetString(4990), System.Reflection.BindingFlags.GetProperty | System.Reflection.BindingFlags.InvokeMethod, null);
+                    object appointment = InvokeCommand(restrictedItems, ResourceStrings.GetString(4990), System.Reflection.BindingFlags.GetProperty | System.Reflection.BindingFlags.InvokeMethod, null);
 
                     // Subject groups are keyed case-insensitively per calendar, so "Standup" and
                     // "standup" share one group, whose name is taken from the first subject seen.
                     Dictionary<string, Group> eventGroups = new Dictionary<string, Group>();
 
-                    while (restrict != null)
+                    while (appointment != null)
                     {
-                        DateTime start = (DateTime)restrict.GetType().InvokeMember("Start", System.Reflection.BindingFlags.GetProperty, null, restrict, new object[] { });
-                        DateTime end = (DateTime)restrict.GetType().InvokeMember("End", System.Reflection.BindingFlags.GetProperty, null, restrict, new object[] { });
-                        bool isAllDayEvent = (bool)restrict.GetType().InvokeMember("AllDayEvent", System.Reflection.BindingFlags.GetProperty, null, restrict, new object[] { });
+                        DateTime start = (DateTime)appointment.GetType().InvokeMember("Start", System.Reflection.BindingFlags.GetProperty, null, appointment, new object[] { });
+                        DateTime end = (DateTime)appointment.GetType().InvokeMember("End", System.Reflection.BindingFlags.GetProperty, null, appointment, new object[] { });
+                        bool isAllDayEvent = (bool)appointment.GetType().InvokeMember("AllDayEvent", System.Reflection.BindingFlags.GetProperty, null, appointment, new object[] { });
 
                         // Timed events are checked again in code and zero or negative lengths are
                         // dropped. All-day events are kept only if they start on or before the
                         // shifted start of the viewed day.
                         if ((!isAllDayEvent && start <= to && end >= from && start < end) || (isAllDayEvent && DateTimeHelper.FromUnshiftedDateTime(start) <= from.AsStartDate(dayStartShift)))
                         {
-                            var subject = restrict.GetType().InvokeMember("Subject", System.Reflection.BindingFlags.GetProperty, null, restrict, new object[] { }).ToString();
-                            var description = restrict.GetType().InvokeMember(ResourceStrings.GetString(5006), System.Reflection.BindingFlags.GetProperty, null, restrict, new object[] { }).ToString();
-                            var location = restrict.GetType().InvokeMember("Location", System.Reflection.BindingFlags.GetProperty, null, restrict, new object[] { }).ToString();
-                            var sourceId = restrict.GetType().InvokeMember(ResourceStrings.GetString(5046), System.Reflection.BindingFlags.GetProperty, null, restrict, new object[] { }).ToString();
-                            var body = restrict.GetType().InvokeMember(ResourceStrings.GetString(5043), System.Reflection.BindingFlags.GetProperty, null, restrict, new object[] { }).ToString();
+                            var subject = appointment.GetType().InvokeMember("Subject", System.Reflection.BindingFlags.GetProperty, null, appointment, new object[] { }).ToString();
+                            var description = appointment.GetType().InvokeMember(ResourceStrings.GetString(5006), System.Reflection.BindingFlags.GetProperty, null, appointment, new object[] { }).ToString();
+                            var location = appointment.GetType().InvokeMember("Location", System.Reflection.BindingFlags.GetProperty, null, appointment, new object[] { }).ToString();
+                            var sourceId = appointment.GetType().InvokeMember(ResourceStrings.GetString(5046), System.Reflection.BindingFlags.GetProperty, null, appointment, new object[] { }).ToString();
+                            var body = appointment.GetType().InvokeMember(ResourceStrings.GetString(5043), System.Reflection.BindingFlags.GetProperty, null, appointment, new object[] { }).ToString();
 
                             var calendarActivity = getNewActivity();
                             calendarActivity.SourceId = sourceId;
                             calendarActivity.DisplayName = subject + (!string.IsNullOrEmpty(location) ? (" (" + location + ")") : "");
 
-                            var categories = restrict.GetType().InvokeMember("Categories", System.Reflection.BindingFlags.GetProperty, null, restrict, new object[] { }).ToString();
+                            var categories = appointment.GetType().InvokeMember("Categories", System.Reflection.BindingFlags.GetProperty, null, appointment, new object[] { }).ToString();
                             if (useCategories)
                             {
                                 calendarActivity.Group = groups.GetGroup(categories);
@@ -200,9 +200,9 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 
                         // Each item is released before the next one is fetched, so COM references
                         // don't build up across large calendars.
-                        Marshal.ReleaseComObject(restrict);
+                        Marshal.ReleaseComObject(appointment);
 
-                        restrict = restrictedItems.GetType().InvokeMember("GetNext", System.Reflection.BindingFlags.GetProperty | System.Reflection.BindingFlags.InvokeMethod, null, restrictedItems, null);
+                        appointment = restrictedItems.GetType().InvokeMember("GetNext", System.Reflection.BindingFlags.GetProperty | System.Reflection.BindingFlags.InvokeMethod, null, restrictedItems, null);
                     }
 
                     Marshal.ReleaseComObject(items);

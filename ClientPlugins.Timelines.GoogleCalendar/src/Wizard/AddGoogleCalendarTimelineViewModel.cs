@@ -28,7 +28,7 @@ public class AddGoogleCalendarTimelineViewModel : WizardModel<TimelineEditorWiza
     /// the calendar list, and stored as the new timeline's TimelineKey.
     /// </summary>
     private readonly string uniqueId = Guid.NewGuid().ToString();
-    private readonly ITimelineFactory itemFactory;
+    private readonly ITimelineFactory timelineFactory;
     private readonly GoogleCalendarService googleService;
     private DelegateCommand authorizeCommand;
     private string title;
@@ -130,12 +130,12 @@ public class AddGoogleCalendarTimelineViewModel : WizardModel<TimelineEditorWiza
         ITimelineFactory timelineFactory,
         GoogleCalendarService googleCalendarService)
     {
-        this.itemFactory = timelineFactory;
+        this.timelineFactory = timelineFactory;
         this.googleService = googleCalendarService;
 
-        Name = Finkit.ManicTime.Common.Localization.Translation.Current[
+        Name = Translation.Current[
             "res.googleCalendarManicTime"];
-        Title = Finkit.ManicTime.Common.Localization.Translation.Current[
+        Title = Translation.Current[
             "res.googleCalendarManicTime"];
         HelpTopic = WebTopics.HelpAddGoogleTimeline;
         AuthorizeCommand = new DelegateCommand(Authorize);
@@ -248,7 +248,7 @@ public class AddGoogleCalendarTimelineViewModel : WizardModel<TimelineEditorWiza
         // fails.
         ConnectionStatusVisible = false;
 
-        GoogleCalendarTimeline item;
+        GoogleCalendarTimeline timeline;
         if (this.State.EditedTimeline is null)
         {
             // Adding without a completed sign-in cannot proceed; the page stays open without a
@@ -258,23 +258,23 @@ public class AddGoogleCalendarTimelineViewModel : WizardModel<TimelineEditorWiza
                 return false;
             }
 
-            item = (GoogleCalendarTimeline)this.itemFactory.Create(
+            timeline = (GoogleCalendarTimeline)this.timelineFactory.Create(
                 GoogleCalendarPlugin.TimelineTypeName,
                 "ClientPlugin.TimelineEditor.GoogleCalendar");
-            item.SourceTypeName = GoogleCalendarPlugin.SourceTypeName;
-            item.SourceAddress = string.Empty;
-            item.TimelineKey = this.uniqueId;
+            timeline.SourceTypeName = GoogleCalendarPlugin.SourceTypeName;
+            timeline.SourceAddress = string.Empty;
+            timeline.TimelineKey = this.uniqueId;
         }
         else
         {
-            item = (GoogleCalendarTimeline)State.EditedTimeline;
+            timeline = (GoogleCalendarTimeline)State.EditedTimeline;
         }
 
-        item.DisplayName = !string.IsNullOrEmpty(Title)
+        timeline.DisplayName = !string.IsNullOrEmpty(Title)
             ? Title
-            : Finkit.ManicTime.Common.Localization.Translation.Current["res.googleCalendarAddGoogleCalendarView_DefaultNamePartial"];
+            : Translation.Current["res.googleCalendarAddGoogleCalendarView_DefaultNamePartial"];
         // Every save resets the refresh period to ten minutes, including edits.
-        item.UpdateInterval = TimeSpan.FromMinutes(10);
+        timeline.UpdateInterval = TimeSpan.FromMinutes(10);
 
         // The list is null when fetching it failed; nothing is then checked.
         var checkedCalendarsList = (this.CalendarList ?? [])
@@ -292,15 +292,15 @@ public class AddGoogleCalendarTimelineViewModel : WizardModel<TimelineEditorWiza
             return false;
         }
 
-        item.CalendarsToShow = calendars.Select(l => l.Id).ToArray();
+        timeline.CalendarsToShow = calendars.Select(l => l.Id).ToArray();
 
         if (this.State.EditedTimeline is null)
         {
-            this.State.AddTimeline(item);
+            this.State.AddTimeline(timeline);
         }
         else
         {
-            this.State.UpdateTimeline(item);
+            this.State.UpdateTimeline(timeline);
         }
 
         return true;
